@@ -238,7 +238,7 @@ namespace DermaOS {
     }
     public void SetStatus(string s){ if(InvokeRequired){BeginInvoke(new Action<string>(SetStatus),s);return;} status=s; Invalidate(); }
     protected override void OnPaint(PaintEventArgs e){
-      var g=e.Graphics; float scale=DeviceDpi/96f; int wP=640,hP=340;
+      var g=e.Graphics; float scale=g.DpiX/96f; int wP=640,hP=340;
       // The window is resized to 640x340 logical pixels times the DPI scale whenever the scale
       // changes, and all drawing below uses logical coordinates.
       if(ClientSize.Width!=(int)(wP*scale)){ ClientSize=new Size((int)(wP*scale),(int)(hP*scale)); CenterToScreen(); }
@@ -331,7 +331,7 @@ namespace DermaOS {
         foreach(var dir in new[]{"photos","backups"}){
           string s=Path.Combine(src,dir); if(!Directory.Exists(s)) continue;
           foreach(var f in Directory.GetFiles(s,"*",SearchOption.AllDirectories)){
-            string rel=f.Substring(s.Length).TrimStart('\\');
+            string rel=f.Substring(s.Length).TrimStart('\\',Path.DirectorySeparatorChar);
             string to=Path.Combine(staging,dir,rel);
             Directory.CreateDirectory(Path.GetDirectoryName(to));
             File.Copy(f,to);
@@ -340,12 +340,13 @@ namespace DermaOS {
           }
         }
         Directory.CreateDirectory(dst);
+        // A folder already in the target is replaced only when empty, so existing photos or
+        // backups are never merged or overwritten; all are checked before the first move.
+        foreach(var entry in Directory.GetDirectories(staging)){ string dest=Path.Combine(dst,Path.GetFileName(entry)); if(Directory.Exists(dest) && Directory.GetFileSystemEntries(dest).Length>0) throw new IOException("target folder not empty: "+dest); }
         foreach(var entry in Directory.GetFileSystemEntries(staging)){
           string dest=Path.Combine(dst,Path.GetFileName(entry));
           if(Directory.Exists(entry)){
             if(Directory.Exists(dest)){
-              // A folder already in the target is replaced only when empty, so existing photos or
-              // backups are never merged or overwritten.
               if(Directory.GetFileSystemEntries(dest).Length>0) throw new IOException("target folder not empty: "+dest);
               Directory.Delete(dest);
             }
@@ -355,8 +356,7 @@ namespace DermaOS {
         Directory.Delete(staging,true);
         Log.Write("imported v1.0 data from "+src);
       }catch{
-        // On any failure only staging is removed; entries already moved into the target stay
-        // there.
+        // On any failure only staging is removed.
         try{ Directory.Delete(staging,true); }catch{}
         throw;
       }
