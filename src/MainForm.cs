@@ -337,7 +337,8 @@ namespace DermaOS
             {
                 int code = svc.Stop(60);
                 if (selftestOut != null) { selftest["service_exit_code"] = code; WriteSelfTest(); }
-                BeginInvoke((Action)(() => { allowClose = true; Close(); }));
+                // Mono ignores WM_CLOSE on a disabled form, so the form is enabled again first.
+                BeginInvoke((Action)(() => { allowClose = true; Enabled = true; Close(); }));
             });
         }
 
@@ -349,7 +350,7 @@ namespace DermaOS
                 selftest["version"] = "1.1.0";
                 try
                 {
-                    selftest["title"] = new JavaScriptSerializer().Deserialize<string>(
+                    selftest["title"] = ScriptString(
                         await web.CoreWebView2.ExecuteScriptAsync("document.title"));
                     const string jsApi =
                         "(async()=>{const r=await fetch('/api/auth/status');const j=await r.json();return r.status+'|'+j.version})()";
@@ -361,10 +362,10 @@ namespace DermaOS
                         await Task.Delay(100);
                         string r2 = await web.CoreWebView2.ExecuteScriptAsync("window.__st");
                         api = r2; }
-                    selftest["webview_api"] = new JavaScriptSerializer().Deserialize<string>(api);
+                    selftest["webview_api"] = ScriptString(api);
                     selftest["webview_bridge"] = await web.CoreWebView2.ExecuteScriptAsync("!!(window.chrome&&window.chrome.webview)");
                     const string locProbe = "(()=>{const d=document.createElement('div');d.id='__dt';d.style.cssText='position:fixed;top:0;left:0;right:0;z-index:99999;background:#fff;padding:24px;font:16px Segoe UI';d.innerHTML='<label>Date field test: <input type=\"date\" value=\"2026-11-08\" style=\"font-size:18px;padding:8px\"></label>';document.body.appendChild(d)})()";
-                    selftest["date_locale"] = new JavaScriptSerializer().Deserialize<string>(
+                    selftest["date_locale"] = ScriptString(
                         await web.CoreWebView2.ExecuteScriptAsync("new Intl.DateTimeFormat().resolvedOptions().locale + ' ' + new Date(2026,10,8).toLocaleDateString()"));
                     await web.CoreWebView2.ExecuteScriptAsync(locProbe);
                     await Task.Delay(400);
@@ -391,6 +392,12 @@ namespace DermaOS
                 // writes the report file.
                 Close();
             }
+        }
+
+        // A script's result is JSON; Mono's serializer refuses a bare "null", so that one is read here.
+        static string ScriptString(string json)
+        {
+            return json == "null" ? null : new JavaScriptSerializer().Deserialize<string>(json);
         }
 
         void WriteSelfTest()

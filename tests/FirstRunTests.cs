@@ -72,4 +72,27 @@ namespace DermaOS.Tests
             Directory.Delete(dir, true);
         }
     }
+
+    public class AppPathsTests
+    {
+        [Fact]
+        public void SettingsFileBesideTheServiceSetsDataAndUpdates()
+        {
+            string config = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "app", "dermaos.config.json");
+            try
+            {
+                File.WriteAllText(config, "{\"data_dir\": \"/srv/clinic\", \"update_manifest_url\": \"https://u.example/m.json\", " +
+                    "\"allow_unsigned_updates\": true, \"update_allowed_hosts\": [\"U.Example\"]}");
+                var p = AppPaths.Resolve();
+                Assert.Equal("/srv/clinic", p.DataDir);
+                Assert.Equal("https://u.example/m.json", p.UpdateManifestUrl);
+                Assert.True(p.AllowUnsignedUpdates);
+                Assert.Equal(new[] { "u.example" }, p.UpdateHosts);
+                // An empty data_dir keeps the data folder beside the service.
+                File.WriteAllText(config, "{\"data_dir\": \"\"}");
+                Assert.Equal(Path.Combine(AppPaths.Resolve().AppDir, "data"), AppPaths.Resolve().DataDir);
+            }
+            finally { File.Delete(config); }
+        }
+    }
 }
