@@ -347,7 +347,6 @@ namespace DermaOS {
           string dest=Path.Combine(dst,Path.GetFileName(entry));
           if(Directory.Exists(entry)){
             if(Directory.Exists(dest)){
-              if(Directory.GetFileSystemEntries(dest).Length>0) throw new IOException("target folder not empty: "+dest);
               Directory.Delete(dest);
             }
             Directory.Move(entry,dest);
