@@ -232,9 +232,11 @@ namespace DermaOS {
       ShowInTaskbar=true; Text="TELBEZO DermaOS"; DoubleBuffered=true;
       Icon=AppIcon.Get();
       var s=Assembly.GetExecutingAssembly().GetManifestResourceStream("DermaOS.logo.png");
-      if(s!=null) using(s) logo=Image.FromStream(s);
-      // Repainting every 40 ms drives the progress bar animation.
+      // The logo is copied into its own bitmap, as an image read from a stream needs that stream open.
+      if(s!=null) using(s) using(var img=Image.FromStream(s)) logo=new Bitmap(img);
+      // Repainting every 40 ms drives the progress bar animation, until the splash is disposed.
       var t=new System.Windows.Forms.Timer(); t.Interval=40; t.Tick+=delegate{ Invalidate(); }; t.Start();
+      Disposed+=delegate{ t.Dispose(); };
     }
     public void SetStatus(string s){ if(InvokeRequired){BeginInvoke(new Action<string>(SetStatus),s);return;} status=s; Invalidate(); }
     protected override void OnPaint(PaintEventArgs e){
@@ -267,7 +269,7 @@ namespace DermaOS {
       // 560 and seg 140 the cycle is 700 pixels, about 4.2 s.
       int seg=bw/4, pos=(Environment.TickCount/6)%(bw+seg)-seg;
       // The segment is clipped to the track on both sides.
-      using(var bar=new SolidBrush(Brand.Turquoise)) g.FillRectangle(bar,Math.Max(bx,bx+pos),by,Math.Min(seg,(bx+bw)-Math.Max(bx,bx+pos)),4);
+      using(var bar=new SolidBrush(Brand.Turquoise)) g.FillRectangle(bar,Math.Max(bx,bx+pos),by,Math.Min(bx+pos+seg,bx+bw)-Math.Max(bx,bx+pos),4);
     }
   }
 

@@ -25,6 +25,7 @@ namespace DermaOS
         readonly string selftestOut;
         readonly bool devtools;
         bool allowClose;
+        ProcessStartInfo installer;
         int crashes;
         readonly Dictionary<string, object> selftest = new Dictionary<string, object>();
 
@@ -291,9 +292,9 @@ namespace DermaOS
             var psi = new ProcessStartInfo(file,
                 "/SILENT /SUPPRESSMSGBOXES /NORESTART /CLOSEAPPLICATIONS /RELAUNCH");
             psi.UseShellExecute = true;
-            Process.Start(psi);
-            // With allowClose false, the service is stopped before the form closes, so the
-            // installer started above does not replace files the service still holds.
+            // With allowClose false, the service is stopped before the form closes, and only then
+            // is the installer started, so it does not replace files the service still holds.
+            installer = psi;
             allowClose = false; Close();
         }
 
@@ -328,7 +329,8 @@ namespace DermaOS
         {
             // Closing starts as a two-pass sequence. The first pass cancels the close and stops
             // the service on a worker thread with a 60-second limit. It then posts a second Close
-            // with allowClose set, so the form closes only after the service has stopped.
+            // with allowClose set, so the form closes, and an installer left by InstallUpdate
+            // starts, only after the service has stopped.
             if (allowClose) { base.OnFormClosing(e); return; }
             e.Cancel = true;
             Text = "TELBEZO DermaOS — جارٍ الإغلاق الآمن… / Closing safely…";
@@ -338,7 +340,7 @@ namespace DermaOS
                 int code = svc.Stop(60);
                 if (selftestOut != null) { selftest["service_exit_code"] = code; WriteSelfTest(); }
                 // Mono ignores WM_CLOSE on a disabled form, so the form is enabled again first.
-                BeginInvoke((Action)(() => { allowClose = true; Enabled = true; Close(); }));
+                BeginInvoke((Action)(() => { allowClose = true; Enabled = true; if (installer != null) Process.Start(installer); Close(); }));
             });
         }
 

@@ -47,11 +47,6 @@ namespace DermaOS
                 activate.Set();
                 return 0;
             }
-            // These keep the host-running mutexes reachable until this point, so the GC cannot
-            // collect them early while the host is running.
-            GC.KeepAlive(runningMutex);
-            GC.KeepAlive(globalGuard);
-
             if (!File.Exists(paths.Python) || !File.Exists(paths.ServerPy))
             {
                 MessageBox.Show("ملفات البرنامج ناقصة — أعد التثبيت.\nProgram files are missing — please reinstall.\n" + paths.AppDir,
@@ -154,6 +149,10 @@ namespace DermaOS
             // Holding the session mutex until after Application.Run ends keeps later launches from
             // starting a second host while the window is open.
             GC.KeepAlive(sessionMutex);
+            // These keep the host-running mutexes reachable until this point, so the GC cannot
+            // collect them early while the host is running.
+            GC.KeepAlive(runningMutex);
+            GC.KeepAlive(globalGuard);
             return 0;
         }
     }

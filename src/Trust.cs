@@ -35,16 +35,18 @@ namespace DermaOS {
       int code;
       // A window handle of -1 keeps the check from prompting the user.
       try{ code=WinVerifyTrust(new IntPtr(-1),GenericVerifyV2,pTd); }
-      finally{ Marshal.FreeHGlobal(pTd); Marshal.FreeHGlobal(pFile); }
+      finally{ Marshal.FreeHGlobal(pTd); Marshal.DestroyStructure(pFile,typeof(FILE_INFO)); Marshal.FreeHGlobal(pFile); }
       // Any nonzero result, including an unsigned file, counts as not trusted.
       if(code!=0) return false;
+      string name;
       try{
         var cert=X509Certificate.CreateFromSignedFile(path);
-        subject=cert.Subject;
+        subject=cert.Subject; name=new X509Certificate2(cert).GetNameInfo(X509NameType.SimpleName,false);
       }catch{ return false; }
-      // The expected subject only has to appear somewhere in the signer subject, compared
-      // case-insensitively; an empty expected subject matches any validly signed file.
-      return subject.IndexOf(expectedSubject,StringComparison.OrdinalIgnoreCase)>=0;
+      // The expected subject must be the signer's whole subject or its common name, compared
+      // case-insensitively; text found elsewhere in the subject does not pin the signer.
+      return string.Equals(subject,expectedSubject,StringComparison.OrdinalIgnoreCase)
+        || string.Equals(name,expectedSubject,StringComparison.OrdinalIgnoreCase);
     }
   }
 }
