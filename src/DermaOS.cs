@@ -259,9 +259,9 @@ namespace DermaOS {
         g.DrawString("TELBEZO DermaOS",tf,Brushes.White,205f,92f);
         g.DrawString("The Intelligent Dermatology & Aesthetic Clinic Platform",cf,warm,209f,140f);
         g.DrawString("TELBEZO VELNEVO",sf,turq,209f,166f);
-        g.DrawString("Developed by Dr. Sam Carter",cf,rose,209f,192f);
+        g.DrawString(Brand.Credit,cf,rose,209f,192f);
         g.DrawString(status,cf,warm,40f,282f);
-        g.DrawString("v1.1.0",cf,warm,wP-90f,282f);
+        g.DrawString("v"+BuildInfo.Version,cf,warm,wP-90f,282f);
       }
       int bw=wP-80,bx=40,by=308;
       using(var track=new SolidBrush(Color.FromArgb(50,Color.White))) g.FillRectangle(track,bx,by,bw,4);

@@ -119,7 +119,7 @@ namespace DermaOS
                 // later navigations do not raise it again.
                 if (Ready != null) { Ready(); Ready = null; }
                 PostToPage(new Dictionary<string, object>{{"type","host-info"},
-                    {"version", "1.1.0"}, {"updates_configured", paths.UpdateManifestUrl.Length>0}});
+                    {"version", BuildInfo.Version}, {"updates_configured", paths.UpdateManifestUrl.Length>0}});
                 // RunSelfTest guards itself with the navigation_ok key, so navigations triggered
                 // by its own probes do not start it a second time.
                 if (selftestOut != null) { await RunSelfTest(e.IsSuccess); }
@@ -182,7 +182,7 @@ namespace DermaOS
 
         Dictionary<string, object> CheckForUpdate()
         {
-            var res = new Dictionary<string, object> { {"type","update-status"}, {"current", "1.1.0"} };
+            var res = new Dictionary<string, object> { {"type","update-status"}, {"current", BuildInfo.Version} };
             if (paths.UpdateManifestUrl.Length == 0) { res["configured"] = false; return res; }
             res["configured"] = true;
             try
@@ -349,7 +349,7 @@ namespace DermaOS
             if (!selftest.ContainsKey("navigation_ok"))
             {
                 selftest["navigation_ok"] = navOk;
-                selftest["version"] = "1.1.0";
+                selftest["version"] = BuildInfo.Version;
                 try
                 {
                     selftest["title"] = ScriptString(
