@@ -74,8 +74,7 @@ namespace DermaOS {
         var fi=new FileInfo(FilePath);
         // Past 2 MiB the current log is copied over the single .1 backup and then removed, so at
         // most about 4 MiB of log is kept.
-        if(fi.Exists && fi.Length>2*1024*1024){ File.Copy(FilePath,FilePath+".1",true); }
-        if(fi.Exists && fi.Length>2*1024*1024) File.Delete(FilePath);
+        if(fi.Exists && fi.Length>2*1024*1024){ File.Copy(FilePath,FilePath+".1",true); File.Delete(FilePath); }
         File.AppendAllText(FilePath,DateTime.Now.ToString("s")+" "+msg+Environment.NewLine,Encoding.UTF8);
       }}catch{}
     }

@@ -362,8 +362,7 @@ namespace DermaOS
                     // seconds. The string "null" means the fetch has not finished yet.
                     for (int i = 0; i < 50 && api == "null"; i++) {
                         await Task.Delay(100);
-                        string r2 = await web.CoreWebView2.ExecuteScriptAsync("window.__st");
-                        api = r2; }
+                        api = await web.CoreWebView2.ExecuteScriptAsync("window.__st"); }
                     selftest["webview_api"] = ScriptString(api);
                     selftest["webview_bridge"] = await web.CoreWebView2.ExecuteScriptAsync("!!(window.chrome&&window.chrome.webview)");
                     const string locProbe = "(()=>{const d=document.createElement('div');d.id='__dt';d.style.cssText='position:fixed;top:0;left:0;right:0;z-index:99999;background:#fff;padding:24px;font:16px Segoe UI';d.innerHTML='<label>Date field test: <input type=\"date\" value=\"2026-11-08\" style=\"font-size:18px;padding:8px\"></label>';document.body.appendChild(d)})()";
