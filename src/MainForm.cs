@@ -268,7 +268,7 @@ namespace DermaOS
                     // accepted only when AllowUnsignedUpdates is set.
                     if (signer.Length > 0)
                     {
-                        string why; if (!Trust.IsValidlySigned(file, signer, out why))
+                        string subject; if (!Trust.IsValidlySigned(file, signer, out subject))
                             throw new InvalidDataException("installer signature invalid or wrong publisher");
                     }
                     else if (!paths.AllowUnsignedUpdates)
